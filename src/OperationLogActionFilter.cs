@@ -153,9 +153,9 @@ public sealed class OperationLogActionFilter : IAsyncActionFilter
             return false;
         }
 
-        // GET, HEAD, OPTIONS and TRACE are logged only when the attribute sets Force; every other
-        // verb is logged.
-        if (IsReadOnlyMethod(request.Method))
+        // While IgnoreGetRequests is on (the default), GET, HEAD, OPTIONS and TRACE are logged only
+        // when the attribute sets Force; every other verb is always logged.
+        if (options.IgnoreGetRequests && IsReadOnlyMethod(request.Method))
         {
             return opAttr?.Force == true;
         }

@@ -111,6 +111,7 @@ public sealed class OperationLogPublishBackgroundService : BackgroundService
             {
                 MessageId = Guid.NewGuid(),
                 OccurredAt = DateTime.Now,
+                SourceServiceName = _options.SourceServiceName,
                 Items = batch
             };
 
