@@ -71,9 +71,9 @@ public sealed class TestApp : IAsyncDisposable
     /// <summary>
     /// Sends the request, then a logged marker request, and tells whether the first one was logged.
     /// </summary>
-    public async Task<bool> IsLoggedAsync(HttpMethod method, string url)
+    public async Task<bool> IsLoggedAsync(HttpMethod method, string url, HttpContent content = null)
     {
-        await Client.SendAsync(new HttpRequestMessage(method, url));
+        await Client.SendAsync(new HttpRequestMessage(method, url) { Content = content });
         await Client.PostAsync("/api/orders/marker", null);
         if ((await Bus.NextEntryAsync()).Url == "/api/orders/marker")
         {
@@ -108,16 +108,24 @@ public class RecordingEventBus : IDistributedEventBus
 
     public int FailuresLeft { get; set; }
 
-    public Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete, bool useOutbox)
+    /// <summary>
+    /// Each publish waits for this task first.
+    /// </summary>
+    public Task Gate { get; set; } = Task.CompletedTask;
+
+    public async Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete, bool useOutbox)
         where TEvent : class
     {
+        await Gate;
         if (FailuresLeft-- > 0)
         {
             throw new InvalidOperationException("The bus is down.");
         }
 
-        _batches.Writer.TryWrite(eventData as OperationLogBatchEto);
-        return Task.CompletedTask;
+        // Keeps a copy of the items, as a real bus serializes them when they are published.
+        var batch = eventData as OperationLogBatchEto;
+        batch.Items = new List<OperationLogEntry>(batch.Items);
+        _batches.Writer.TryWrite(batch);
     }
 
     public int Count => _batches.Reader.Count;
