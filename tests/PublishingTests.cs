@@ -14,6 +14,7 @@ public class PublishingTests
 {
     private readonly OperationLogQueue _queue = new OperationLogQueue();
     private readonly RecordingEventBus _bus = new RecordingEventBus();
+    private int _enqueued;
 
     [Fact]
     public async Task Full_queue_drops_the_oldest_entry_and_refuses_null()
@@ -119,7 +120,7 @@ public class PublishingTests
     {
         for (var i = 0; i < count; i++)
         {
-            await _queue.EnqueueAsync(new OperationLogEntry { Url = (_queue.Count + 1).ToString() });
+            await _queue.EnqueueAsync(new OperationLogEntry { Url = (++_enqueued).ToString() });
         }
     }
 
