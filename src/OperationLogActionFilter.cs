@@ -13,6 +13,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Oblalix.Net.Core;
@@ -211,14 +212,18 @@ public sealed class OperationLogActionFilter : IAsyncActionFilter
         else
         {
             entry.IsSuccess = true;
-            entry.HttpStatusCode = httpContext.Response?.StatusCode;
+            // The result has not run yet, so its own status wins over the response's default.
+            entry.HttpStatusCode = (executedContext?.Result as IStatusCodeActionResult)?.StatusCode ?? httpContext.Response?.StatusCode;
             if (executedContext?.Exception != null)
             {
                 entry.IsSuccess = false;
                 entry.Exception = executedContext.Exception.Message;
-                // Falls back to 500 only when no response status could be read; otherwise the
-                // existing status is kept.
-                entry.HttpStatusCode ??= 500;
+                // An exception that no filter handled is recorded as 500; a handled one keeps the
+                // status of the result that replaced it.
+                if (!executedContext.ExceptionHandled)
+                {
+                    entry.HttpStatusCode = 500;
+                }
             }
             else if (entry.HttpStatusCode == null || entry.HttpStatusCode == 0)
             {
@@ -319,11 +324,11 @@ public sealed class OperationLogActionFilter : IAsyncActionFilter
                 return string.Empty;
             }
 
-            // 单个参数：序列化为该参数对象本身；多个参数：序列化为对象并保留参数名。
+            // 单个参数（敏感名的字符串除外）：序列化为该参数对象本身；多个参数：序列化为对象并保留参数名。
             string json;
-            // A single argument is serialized bare, without its parameter name; two or more become
-            // an object keyed by name.
-            if (filtered.Count == 1)
+            // A single argument is serialized bare, without its parameter name; two or more, or a
+            // lone string whose name is sensitive, become an object keyed by name.
+            if (filtered.Count == 1 && !(filtered[0].Value is string && sensitivePropertyNames.Contains(filtered[0].Key, StringComparer.OrdinalIgnoreCase)))
             {
                 json = JsonSerializer.Serialize(filtered[0].Value, ParameterJsonOptions);
             }

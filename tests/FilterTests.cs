@@ -57,6 +57,7 @@ public class FilterTests
         await using var app = await TestApp.StartAsync(new Dictionary<string, string>
         {
             ["OperationLog:SensitivePropertyNames:0"] = "PASSWORD",
+            ["OperationLog:SensitivePropertyNames:1"] = "Note",
             ["OperationLog:MaxParametersLength"] = "100"
         });
 
@@ -80,7 +81,7 @@ public class FilterTests
             { new StringContent("gift"), "note" }
         };
         await app.Client.PostAsync("/api/orders/upload", form);
-        Assert.Equal("\"gift\"", (await app.Bus.NextEntryAsync()).Parameters);
+        Assert.Equal("{\"note\":\"***\"}", (await app.Bus.NextEntryAsync()).Parameters);
     }
 
     [Fact]
@@ -126,6 +127,9 @@ public class FilterTests
 
         var entry = await app.Bus.NextEntryAsync();
         Assert.Equal("Order rejected.", thrown.Message);
-        Assert.Equal((false, "Order rejected."), (entry.IsSuccess, entry.Exception));
+        Assert.Equal((false, "Order rejected.", 500), (entry.IsSuccess, entry.Exception, entry.HttpStatusCode));
+
+        await app.Client.PostAsync("/api/orders/missing", null);
+        Assert.Equal(404, (await app.Bus.NextEntryAsync()).HttpStatusCode);
     }
 }

@@ -26,6 +26,12 @@ public class OrdersController : ControllerBase
     {
     }
 
+    [HttpPost("missing")]
+    public IActionResult Missing()
+    {
+        return NotFound();
+    }
+
     [HttpPost("{id}/items")]
     public void AddItem(int id, OrderInput input)
     {
