@@ -132,12 +132,11 @@ public sealed class OperationLogActionFilter : IAsyncActionFilter
         }
 
         // Only MVC controller actions are audited; Razor Pages and other endpoints are skipped.
-        if (context.ActionDescriptor is not ControllerActionDescriptor)
+        if (context.ActionDescriptor is not ControllerActionDescriptor actionDescriptor)
         {
             return false;
         }
 
-        var actionDescriptor = (ControllerActionDescriptor)context.ActionDescriptor;
         // A method-level attribute replaces the controller-level one entirely; the two are not
         // merged.
         opAttr = actionDescriptor.MethodInfo.GetCustomAttribute<LogMetadataAttribute>(true)
