@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Oblalix.Shared.Auditing;
 using Volo.Abp.AspNetCore.Mvc;
 using Volo.Abp.Modularity;
 

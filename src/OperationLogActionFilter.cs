@@ -182,7 +182,7 @@ public sealed class OperationLogActionFilter : IAsyncActionFilter
             ControllerName = actionDescriptor?.ControllerTypeInfo?.FullName ?? actionDescriptor?.ControllerName,
             MethodName = actionDescriptor?.ActionName,
             HttpMethod = request.Method,
-            Url = Truncate((request.Path + request.QueryString.Value).ToString(), MaxUrlLength),
+            Url = Truncate(request.Path + request.QueryString.Value, MaxUrlLength),
             ClientIpAddress = ResolveClientIp(httpContext),
             BrowserInfo = httpContext.Request.Headers.UserAgent.ToString(),
             CorrelationId = httpContext.TraceIdentifier

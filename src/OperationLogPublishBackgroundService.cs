@@ -54,7 +54,7 @@ public sealed class OperationLogPublishBackgroundService : BackgroundService
 
         while (!stoppingToken.IsCancellationRequested)
         {
-            var batch = new System.Collections.Generic.List<OperationLogEntry>(batchSize);
+            var batch = new List<OperationLogEntry>(batchSize);
 
             try
             {
@@ -101,7 +101,7 @@ public sealed class OperationLogPublishBackgroundService : BackgroundService
         _logger.LogInformation("OperationLogPublishBackgroundService 停止。");
     }
 
-    private async Task PublishBatchAsync(System.Collections.Generic.List<OperationLogEntry> batch)
+    private async Task PublishBatchAsync(List<OperationLogEntry> batch)
     {
         try
         {
@@ -131,7 +131,7 @@ public sealed class OperationLogPublishBackgroundService : BackgroundService
     /// </summary>
     private async Task FlushRemainingAsync(ChannelReader<OperationLogEntry> reader)
     {
-        var remaining = new System.Collections.Generic.List<OperationLogEntry>();
+        var remaining = new List<OperationLogEntry>();
         while (reader.TryRead(out var item))
         {
             remaining.Add(item);
